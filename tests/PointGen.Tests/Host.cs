@@ -54,6 +54,7 @@ public abstract class PluginTest
         File.Delete(path);
         Plugin.Cfg = new PointGenConfig(new ConfigFile(path));
         SceneManager.LoadScene("Test");
+        EngineLoop.Step();
     }
 
     protected static T Spawn<T>(string name = "Object", float x = 0f, Transform parent = null) where T : Component
