@@ -117,8 +117,6 @@ namespace Unity.Netcode
             _maxSize = Math.Max(size, maxSize);
         }
 
-        public int Length => _bytes.Count;
-
         public void WriteValueSafe<T>(in T value) where T : unmanaged =>
             Write(MemoryMarshal.AsBytes(new ReadOnlySpan<T>(in value)));
 

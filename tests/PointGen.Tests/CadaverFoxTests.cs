@@ -7,11 +7,6 @@ namespace PointGen.Tests;
 
 public class CadaverFoxTests : PluginTest
 {
-    private static void Frames(float seconds)
-    {
-        for (int i = 0; i < seconds / 0.5f; i++) EngineLoop.Step(0.5f);
-    }
-
     [Fact]
     public void CadaverGrowsSpreadsAndInfectsSlower()
     {

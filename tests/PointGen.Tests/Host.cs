@@ -57,6 +57,12 @@ public abstract class PluginTest
         EngineLoop.Step();
     }
 
+    /// <summary>Steps frames of half a second through the given time.</summary>
+    protected static void Frames(float seconds)
+    {
+        for (int i = 0; i < seconds / 0.5f; i++) EngineLoop.Step(0.5f);
+    }
+
     protected static T Spawn<T>(string name = "Object", float x = 0f, Transform parent = null) where T : Component
     {
         var go = new GameObject(name);

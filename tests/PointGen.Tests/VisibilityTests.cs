@@ -9,11 +9,6 @@ namespace PointGen.Tests;
 
 public class VisibilityTests : PluginTest
 {
-    private static void Frames(float seconds)
-    {
-        for (int i = 0; i < seconds / 0.5f; i++) EngineLoop.Step(0.5f);
-    }
-
     [Fact]
     public void NightVisionIsWidenedOncePerLight()
     {
