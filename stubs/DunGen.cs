@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace DunGen
 {
-    public enum GenerationStatus { NotStarted, PreProcessing, MainPath, Branching, PostProcessing, Complete, Failed }
+    public enum GenerationStatus { PreProcessing, MainPath, Complete }
 
     /// <summary>Sits on the root of a tile prefab.</summary>
     public class Tile : MonoBehaviour { }
