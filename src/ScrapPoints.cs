@@ -109,10 +109,10 @@ internal static class ScrapPoints
             ? (level.minScrap + level.maxScrap) * 0.5f * (rm.scrapAmountMultiplier > 0 ? rm.scrapAmountMultiplier : 1f)
             : totalPoints;
 
-        // Loot rooms exist only with at least five rooms. With LootRoomFraction 0.1 and 12 rooms,
-        // round(1.2) = 1; the Max keeps at least one even when the fraction rounds to zero.
+        // Loot rooms exist only with at least five rooms and a LootRoomFraction above 0. With 0.1
+        // and 12 rooms, round(1.2) = 1; the Max keeps at least one when a positive fraction rounds to zero.
         int lootRoomCount = 0;
-        if (totalPoints >= 5)
+        if (totalPoints >= 5 && cfg.LootRoomFraction.Value > 0f)
             lootRoomCount = Math.Max(1, Mathf.RoundToInt(totalPoints * Mathf.Clamp01(cfg.LootRoomFraction.Value)));
         if (lootRoomCount > 0 && level != null)
         {

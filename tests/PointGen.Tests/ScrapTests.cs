@@ -70,6 +70,9 @@ public class ScrapTests : PluginTest
 
         Level("41 Experimentation", 20, 24, 3, 4, 3, 5);
         Assert.Contains("лутовых комнат: 0 ()", Host.Capture(() => SpawnScrap()));
+
+        Plugin.Cfg.LootRoomFraction.Value = 0f;
+        Assert.Equal("0 ()", LootRooms());
     }
 
     [Fact]
