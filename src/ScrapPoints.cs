@@ -3,8 +3,8 @@
  * toward rooms still short of their budget. The Harmony prefix on SpawnScrapInLevel calls
  * BeginLevel, which resets all static state and counts markers per room. The transpiler swaps the
  * list read that follows Random.Next for Pick, which gets the same list and rolled index. The
- * first Pick of a level runs PrepareBudgets, fixing the fair share and the loot rooms; each later
- * pick adds ScrapCost to its room's Spent tally, and the postfix logs the totals.
+ * first Pick of a level runs PrepareBudgets, fixing the fair share and the loot rooms; every pick,
+ * the first included, adds ScrapCost to its room's Spent tally, and the postfix logs the totals.
  */
 using System;
 using System.Collections.Generic;
