@@ -100,20 +100,19 @@ internal static class ScrapPoints
         var rm = RoundManager.Instance;
         var level = rm != null ? rm.currentLevel : null;
 
-        // This counts rooms, not points: each room is one weight unit below, or mult units if it
-        // is a loot room.
-        int totalPoints = Math.Max(1, PointsInTile.Count);
+        // Each room is one weight unit below, or mult units if it is a loot room.
+        int roomCount = Math.Max(1, PointsInTile.Count);
         // сколько предметов вообще наспавнит ваниль на этом уровне. Берём середину
         // разброса как прогноз, чтобы бюджеты не зависели от конкретного броска.
         float expected = level != null
             ? (level.minScrap + level.maxScrap) * 0.5f * (rm.scrapAmountMultiplier > 0 ? rm.scrapAmountMultiplier : 1f)
-            : totalPoints;
+            : roomCount;
 
         // Loot rooms exist only with at least five rooms and a LootRoomFraction above 0. With 0.1
         // and 12 rooms, round(1.2) = 1; the Max keeps at least one when a positive fraction rounds to zero.
         int lootRoomCount = 0;
-        if (totalPoints >= 5 && cfg.LootRoomFraction.Value > 0f)
-            lootRoomCount = Math.Max(1, Mathf.RoundToInt(totalPoints * Mathf.Clamp01(cfg.LootRoomFraction.Value)));
+        if (roomCount >= 5 && cfg.LootRoomFraction.Value > 0f)
+            lootRoomCount = Math.Max(1, Mathf.RoundToInt(roomCount * Mathf.Clamp01(cfg.LootRoomFraction.Value)));
         if (lootRoomCount > 0 && level != null)
         {
             // лутовые комнаты берём из комнат с тремя и более точками; если таких
@@ -143,12 +142,11 @@ internal static class ScrapPoints
         float mult = cfg.LootRoomBudgetMult.Value;
         // Example: 20 rooms, 2 of them loot rooms, mult 2 gives 18 + 4 = 22 units; an expected 11
         // items then gives a fair share of 0.5. The Max below keeps the divisor at least 1.
-        float weightUnits = totalPoints - LootRooms.Count + LootRooms.Count * mult;
+        float weightUnits = roomCount - LootRooms.Count + LootRooms.Count * mult;
         _fairShare = expected / Math.Max(1f, weightUnits);
 
-        string s = $"[Scrap] ожидается ~{expected:0} предметов на {totalPoints} комнат; доля на комнату {_fairShare:0.00}; " +
-            $"лутовых комнат: {LootRooms.Count} ({string.Join(", ", LootRooms.Select(k => k != null ? k.name : "?"))})";
-        Plugin.Debug(s);
+        Plugin.Debug($"[Scrap] ожидается ~{expected:0} предметов на {roomCount} комнат; доля на комнату {_fairShare:0.00}; " +
+            $"лутовых комнат: {LootRooms.Count} ({string.Join(", ", LootRooms.Select(k => k != null ? k.name : "?"))})");
     }
 
     /// <summary>
@@ -162,11 +160,11 @@ internal static class ScrapPoints
         var cfg = Plugin.Cfg;
         PointsInTile.TryGetValue(key, out int pts);
         // поправка бюджета по отношению числа точек комнаты к среднему по уровню
-        float totalPoints = PointsInTile.Count > 0
+        float meanPoints = PointsInTile.Count > 0
             ? (float)PointsInTile.Values.Average()
             : 1f;
-        float weightShare = Mathf.Clamp(Mathf.Sqrt(Math.Max(1, pts) / Math.Max(1f, totalPoints)), 0.6f, 1.6f);
-        float b = Math.Max(1f, _fairShare * cfg.BudgetScale.Value * weightShare);
+        float sizeFactor = Mathf.Clamp(Mathf.Sqrt(Math.Max(1, pts) / Math.Max(1f, meanPoints)), 0.6f, 1.6f);
+        float b = Math.Max(1f, _fairShare * cfg.BudgetScale.Value * sizeFactor);
 
         if (LootRooms.Contains(key)) b *= cfg.LootRoomBudgetMult.Value;
         return b;
@@ -208,7 +206,6 @@ internal static class ScrapPoints
 
             // вес точки тем выше, чем больше недобор бюджета её комнаты; вес комнаты
             // делится на число её точек, чтобы многоточечная комната не тянула лишнего
-            float E = cfg.EmptyRoomBonus.Value;
             float[] mass = new float[n];
             float total = 0;
             for (int i = 0; i < n; i++)
@@ -221,7 +218,7 @@ internal static class ScrapPoints
                 float w = deficit > 0 ? deficit : cfg.OverBudgetWeight.Value;
                 // A room with nothing spent yet is boosted by EmptyRoomBonus, favouring rooms that
                 // have no loot.
-                if (spent <= 0) w *= E;
+                if (spent <= 0) w *= cfg.EmptyRoomBonus.Value;
                 // в лутовых комнатах вес при недоборе выше
                 if (LootRooms.Contains(key) && deficit > 0) w *= cfg.LootRoomWeightMult.Value;
                 // Example: budget 3 and spent 1 give a deficit of 2. With 4 of the room's points
