@@ -39,7 +39,7 @@ internal static class NightVisionPatch
     /// Keyed by the light: being present marks it as already scaled, and the stored values are the
     /// unscaled ones. Nothing here removes entries.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<Light, Orig> Originals = new();
+    private static readonly Dictionary<Light, Orig> Originals = new();
 
     private struct Orig
     {
@@ -216,11 +216,9 @@ internal class VolumeFogScanner : MonoBehaviour
                 _done.Add(p);
 
                 if (!p.TryGet<Fog>(out var fog) || fog == null) continue;
-                {
-                    float orig = fog.meanFreePath.value;
-                    fog.meanFreePath.value = orig * Visibility.FogFactor;
-                    Plugin.Debug($"[Vision] туман '{p.name}': {orig:0.#} -> {fog.meanFreePath.value:0.#}");
-                }
+                float orig = fog.meanFreePath.value;
+                fog.meanFreePath.value = orig * Visibility.FogFactor;
+                Plugin.Debug($"[Vision] туман '{p.name}': {orig:0.#} -> {fog.meanFreePath.value:0.#}");
             }
         }
         catch (Exception e)
